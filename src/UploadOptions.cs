@@ -1,0 +1,9 @@
+namespace Talrenia.Common.Models
+{
+    /// <summary>
+    /// Per-upload options, handed on to each preprocessor.
+    /// </summary>
+    public class UploadOptions
+    {
+    }
+}
