@@ -15,7 +15,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
 
         readonly TestDb db = new TestDb();
 
-        static AzureBlobAttachments<int> Store(TestDb db, string container, AbstractAttachmentsOptions? options = null) =>
+        AzureBlobAttachments<int> Store(string container, AbstractAttachmentsOptions? options = null) =>
             new AzureBlobAttachments<int>(db, ConnectionString, container, options ?? new AbstractAttachmentsOptions());
 
         static BlobContainerClient Container(string name) => new BlobServiceClient(ConnectionString).GetBlobContainerClient(name);
@@ -43,7 +43,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task Connect_TakesTheConnectionStringAndRefusesABareServiceAddress()
         {
-            Assert.False(await Store(db, "connect").ExistsByPathAsync("missing.txt"));
+            Assert.False(await Store("connect").ExistsByPathAsync("missing.txt"));
             foreach (Action construct in new Action[] {
                 () => new AzureBlobAttachments<int>(db, "https://account.blob.core.windows.net", "connect", new AbstractAttachmentsOptions()),
                 () => new AzureBlobLegacyAttachments<int>(db, " https://account.blob.core.windows.net/ ", "connect", new AbstractAttachmentsOptions()) })
@@ -56,7 +56,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
             var options = new AbstractAttachmentsOptions();
             options.Preprocessors.Add(new UpperCasePreprocessor());
             using var source = Text("hello");
-            var result = await Store(db, "UploadTest", options).UploadAsync(source, "a.txt", "Docs", new UploadOptions());
+            var result = await Store("UploadTest", options).UploadAsync(source, "a.txt", "Docs", new UploadOptions());
 
             Assert.True(source.CanRead);
             Assert.Equal("HELLO", await ReadAsync((await Container("uploadtest").GetBlobClient("Docs/clean-a.txt").DownloadStreamingAsync()).Value.Content));
@@ -69,7 +69,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task Download_ReturnsTheBytesOrThePlaceholderForAnUnknownId()
         {
-            var store = Store(db, "download");
+            var store = Store("download");
             var id = await UploadAsync(store, "body", "b.txt", "");
 
             Assert.Equal("body", await ReadAsync(await store.DownloadStreamingAsync(id, false)));
@@ -83,7 +83,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task Exists_AnswersForAnUploadAndAnUnknownId()
         {
-            var store = Store(db, "exists");
+            var store = Store("exists");
             var id = await UploadAsync(store, "x", "e.txt", "d");
 
             Assert.True(await store.ExistsAsync(id));
@@ -93,7 +93,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task Delete_RemovesRowAndBlob()
         {
-            var store = Store(db, "delete");
+            var store = Store("delete");
             var id = await UploadAsync(store, "x", "d.txt", "d");
 
             await store.DeleteAsync(id);
@@ -104,7 +104,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task Copy_KeepsBytesHeadersMetadataAndRowDetails()
         {
-            var store = Store(db, "copy");
+            var store = Store("copy");
             var id = await UploadAsync(store, "copied", "s.txt", "src");
             var source = db.Attachments.Find(id)!;
             (source.Description, source.AttachmentTypeCode, source.FileType, source.SHA256) = ("desc", "INV", "text", "abc");
@@ -126,7 +126,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task UploadExisting_ReplacesTheBytesAndMovesTheRow()
         {
-            var store = Store(db, "existing");
+            var store = Store("existing");
             var id = await UploadAsync(store, "old", "o.txt", "a");
 
             Assert.Equal(5, await store.UploadExistingAsync(id, Text("newer"), "n.txt", "b"));
@@ -140,7 +140,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
         [Fact]
         public async Task PathStore_UploadsReadsAndDeletesByNamePrefix()
         {
-            IAttachmentBlobStore store = Store(db, "paths");
+            IAttachmentBlobStore store = Store("paths");
             foreach (var path in new[] { "invoices/a.pdf", "inventory/b.pdf", "other/c.pdf" })
                 await store.UploadByPathAsync(path, Text(path));
 
@@ -167,7 +167,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
             var legacy = new AzureBlobLegacyAttachments<int>(db, ConnectionString, "Legacy", new AbstractAttachmentsOptions());
             var modern = new Attachment<int> { AttachmentLocation = "AzureBlob", BlobId = "blob-3" };
 
-            Assert.Equal((true, true, false, true), (legacy.CanHandle(tagged), legacy.CanHandle(untagged), legacy.CanHandle(modern), Store(db, "legacy").CanHandle(modern)));
+            Assert.Equal((true, true, false, true), (legacy.CanHandle(tagged), legacy.CanHandle(untagged), legacy.CanHandle(modern), Store("legacy").CanHandle(modern)));
             Assert.Equal("legacy", await ReadAsync(await legacy.DownloadStreamingAsync(tagged.IDAttachment, false)));
             Assert.True(await legacy.ExistsAsync(tagged.IDAttachment));
 
