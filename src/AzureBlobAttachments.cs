@@ -91,9 +91,13 @@ namespace Talrenia.Attachments.Storage.AzureBlob
             {
                 BlobContainerClient container = await GetContainerAsync(true);
                 BlobClient blob = GetBlobClient(container, Subdirectory, cleanName);
+                // A blob already at this name belongs to another row, so the new bytes get a name
+                // of their own, which the result's FileName gives back.
+                if (await blob.ExistsAsync(cancellationToken))
+                    blob = GetBlobClient(container, Subdirectory, cleanName = $"{Guid.NewGuid():N}-{cleanName}");
 
-                // With overwrite set, an existing blob at the same name is replaced.
-                await blob.UploadAsync(s, overwrite: true, cancellationToken);
+                // Without overwrite, an existing blob at the same name is never replaced.
+                await blob.UploadAsync(s, overwrite: false, cancellationToken);
 
                 IAttachment<TKey> attachment = db.Attachment.New();
                 attachment.FileName = cleanName;
@@ -176,6 +180,9 @@ namespace Talrenia.Attachments.Storage.AzureBlob
             BlobClient sourceBlob = GetBlobClient(container, source.Directory!, source.FileName!);
 
             BlobClient destinationBlob = GetBlobClient(container, DestinationSubdirectory!, DestinationFileName);
+            // As in UploadAsync, a destination name that another row's blob holds is not reused.
+            if (await destinationBlob.ExistsAsync())
+                destinationBlob = GetBlobClient(container, DestinationSubdirectory!, DestinationFileName = $"{Guid.NewGuid():N}-{DestinationFileName}");
 
             // Properties are read before the download so the destination keeps the source's
             // content type, hash, other headers and metadata. Empty metadata is passed as null.
@@ -191,7 +198,8 @@ namespace Talrenia.Attachments.Storage.AzureBlob
                     ContentLanguage = properties.ContentLanguage,
                     ContentType = properties.ContentType
                 },
-                Metadata = properties.Metadata != null && properties.Metadata.Count > 0 ? new Dictionary<string, string>(properties.Metadata) : null
+                Metadata = properties.Metadata != null && properties.Metadata.Count > 0 ? new Dictionary<string, string>(properties.Metadata) : null,
+                Conditions = new BlobRequestConditions { IfNoneMatch = ETag.All }
             };
 
             // The content is streamed from the source straight into the destination upload, and

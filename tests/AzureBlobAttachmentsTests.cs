@@ -64,6 +64,10 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
             Assert.Equal(("clean-a.txt", "Docs", "AzureBlob"), (row.FileName, row.Directory, row.AttachmentLocation));
             Assert.True(Guid.TryParse(row.BlobId, out _));
             Assert.Equal((row.BlobId, row.FileName), (result.BlobId, result.FileName));
+
+            var store = Store("UploadTest", options);
+            var second = await store.UploadAsync(Text("other"), "a.txt", "Docs", new UploadOptions());
+            Assert.Equal(("HELLO", "OTHER"), (await ReadAsync(await store.DownloadStreamingAsync(result.IDAttachment, false)), await ReadAsync(await store.DownloadStreamingAsync(second.IDAttachment, false))));
         }
 
         [Fact]
@@ -121,6 +125,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob.Tests
             Assert.Equal(("text/plain", "test"), (properties.ContentType, properties.Metadata["origin"]));
             Assert.Equal(("t.txt", "dst", "desc", "INV", "text", "abc", "AzureBlob"),
                 (copy.FileName, copy.Directory, copy.Description, copy.AttachmentTypeCode, copy.FileType, copy.SHA256, copy.AttachmentLocation));
+            Assert.NotEqual("t.txt", db.Attachments.Find((await store.CopyAsync(id, "t.txt", "dst")).IDAttachment)!.FileName);
         }
 
         [Fact]
