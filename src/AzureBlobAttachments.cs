@@ -75,7 +75,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob
 
         public virtual async Task<BlobDownloadStreamingResult> DownloadBlob(TKey IDAttachment)
         {
-            IAttachment<TKey> attachment = db.Attachment.Find<TKey>(IDAttachment);
+            IAttachment<TKey> attachment = db.Attachment.Find(IDAttachment);
             var container = await GetContainerAsync(false);
 
             // The blob is located by the row's Directory and FileName, joined as in GetBlobClient.
@@ -141,7 +141,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob
             // new bytes in storage, as the exception message states.
             long length = await WriteBlobAsync(Subdirectory, FileName, stream, cancellationToken);
 
-            IAttachment<TKey>? attachment = await db.Attachment.FindAsync<TKey>(IDAttachment);
+            IAttachment<TKey>? attachment = await db.Attachment.FindAsync(IDAttachment);
             if (attachment == null)
                 throw new InvalidOperationException($"Attachment {IDAttachment} not found; the blob was written but the row could not be updated.");
             attachment.Directory = Subdirectory;
@@ -152,7 +152,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob
 
         public override async Task<bool> ExistsAsync(TKey IDAttachment)
         {
-            IAttachment<TKey>? attachment = await db.Attachment.FindAsync<TKey>(IDAttachment);
+            IAttachment<TKey>? attachment = await db.Attachment.FindAsync(IDAttachment);
             if (attachment == null)
                 return false;
 
@@ -163,7 +163,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob
 
         public override async Task DeleteAsync(TKey IDAttachment)
         {
-            IAttachment<TKey> attachment = await db.Attachment.FindAsync<TKey>(IDAttachment);
+            IAttachment<TKey> attachment = await db.Attachment.FindAsync(IDAttachment);
             db.Attachment.Remove(attachment);
             await db.SaveChangesAsync();
 
@@ -174,7 +174,7 @@ namespace Talrenia.Attachments.Storage.AzureBlob
 
         public override async Task<UploadResult<TKey>> CopyAsync(TKey IDAttachmentSource, string DestinationFileName, string? DestinationSubdirectory)
         {
-            var source = await db.Attachment.FindAsync<TKey>(IDAttachmentSource);
+            var source = await db.Attachment.FindAsync(IDAttachmentSource);
             var container = await GetContainerAsync(false);
 
             BlobClient sourceBlob = GetBlobClient(container, source.Directory!, source.FileName!);
